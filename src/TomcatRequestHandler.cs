@@ -105,7 +105,7 @@ namespace JspISAPI.Net
           System.Net.HttpWebRequest redirectRequest = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.CreateDefault(redirectUri);
           redirectRequest.AllowAutoRedirect = false;
 
-          PrepareRequestHeaders(context, host, redirectRequest, context.Request);
+          PrepareRequestHeaders(context, redirectUri.Host, redirectRequest, context.Request);
           if (context.Request.ContentLength > 0)
           {
               WriteRequestData(redirectRequest, context.Request);
