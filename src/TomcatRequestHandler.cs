@@ -120,6 +120,7 @@ namespace JspISAPI.Net
           System.IO.Stream istream = redirectResponse.GetResponseStream();
 
           TransferBuffer(istream, ostream);
+          redirectResponse.Close();
 
           ostream.Close();
       }
