@@ -131,6 +131,7 @@ public class HandlerTests : IClassFixture<Site>
 
         byte[] hash = MD5.HashData(Encoding.UTF8.GetBytes("127.0.0.1" + "SharedWithTomcat" + ""));
         Assert.Equal("127.0.0.1", site.Headers["IIS-REMOTE-ADDR"]);
+        Assert.Equal(Dns.GetHostEntry("127.0.0.1").HostName, site.Headers["IIS-REMOTE-NAME"]);
         Assert.Equal("", site.Headers["IIS-REMOTE-USER"]);
         Assert.Equal(Convert.ToBase64String(hash), site.Headers["IIS-HEADER-CRYPT-KEY"]);
     }
