@@ -63,7 +63,7 @@ namespace JspISAPI.Net
 
       _CryptKey = System.Configuration.ConfigurationManager.AppSettings["CryptKey"];
       if (_CryptKey == null)
-          _CryptKey = "JspISAPI";
+          throw new System.Configuration.ConfigurationErrorsException("CryptKey is not set in appSettings");
 
 
       _RedirectHost = System.Configuration.ConfigurationManager.AppSettings["RedirectHost"];
