@@ -138,6 +138,7 @@ namespace JspISAPI.Net
     private void PrepareResponseHeaders(System.Web.HttpContext context, string host, System.Web.HttpResponse outResponse,System.Net.HttpWebResponse inResponse)
     {
       outResponse.ClearHeaders();
+      outResponse.StatusCode = (int)inResponse.StatusCode;
 
       foreach (string key in inResponse.Headers.Keys)
       {
@@ -154,7 +155,6 @@ namespace JspISAPI.Net
           }
           string hostport = (RedirectHost ?? context.Request.Url.Host) + ":" + RedirectPort.ToString();
           value = value.Replace(hostport, context.Request.Url.Host);
-          outResponse.StatusCode = 302;
 
         }
 

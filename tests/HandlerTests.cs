@@ -64,6 +64,12 @@ public class Site : IDisposable
                 c.Response.RedirectLocation = "http://127.0.0.1:8080/x.jsp";
                 page = "";
             }
+            if (Path == "/created.jsp")
+            {
+                c.Response.StatusCode = 201;
+                c.Response.RedirectLocation = "http://127.0.0.1:8080/new.jsp";
+                page = "";
+            }
             if (Path == "/missing.jsp")
                 c.Response.StatusCode = 404;
             if (Path == "/upper.jsp")
@@ -156,6 +162,11 @@ public class HandlerTests : IClassFixture<Site>
 
         Assert.Equal(HttpStatusCode.Found, answer.StatusCode);
         Assert.Equal("http://127.0.0.1/x.jsp", answer.Headers.Location.ToString());
+
+        answer = await site.Browser.GetAsync("created.jsp", HttpCompletionOption.ResponseHeadersRead);
+
+        Assert.Equal(HttpStatusCode.Created, answer.StatusCode);
+        Assert.Equal("http://127.0.0.1/new.jsp", answer.Headers.Location.ToString());
     }
 
     [Fact]
