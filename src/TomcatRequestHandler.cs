@@ -154,7 +154,7 @@ namespace JspISAPI.Net
             }
           }
           string hostport = (RedirectHost ?? context.Request.Url.Host) + ":" + RedirectPort.ToString();
-          value = value.Replace(hostport, context.Request.Url.Host);
+          value = value.Replace(hostport, context.Request.Url.Authority);
 
         }
 

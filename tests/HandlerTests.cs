@@ -161,12 +161,12 @@ public class HandlerTests : IClassFixture<Site>
         HttpResponseMessage answer = await site.Browser.GetAsync("redirect.jsp", HttpCompletionOption.ResponseHeadersRead);
 
         Assert.Equal(HttpStatusCode.Found, answer.StatusCode);
-        Assert.Equal("http://127.0.0.1/x.jsp", answer.Headers.Location.ToString());
+        Assert.Equal("http://127.0.0.1:8000/x.jsp", answer.Headers.Location.ToString());
 
         answer = await site.Browser.GetAsync("created.jsp", HttpCompletionOption.ResponseHeadersRead);
 
         Assert.Equal(HttpStatusCode.Created, answer.StatusCode);
-        Assert.Equal("http://127.0.0.1/new.jsp", answer.Headers.Location.ToString());
+        Assert.Equal("http://127.0.0.1:8000/new.jsp", answer.Headers.Location.ToString());
     }
 
     [Fact]
