@@ -173,6 +173,12 @@ namespace JspISAPI.Net
         {
             continue;
         }
+        if (string.Compare(key, "Set-Cookie", true) == 0)
+        {
+            foreach (string cookie in inResponse.Headers.GetValues(Array.IndexOf(inResponse.Headers.AllKeys, key)))
+                outResponse.AddHeader(key, cookie);
+            continue;
+        }
         outResponse.AddHeader(key, value);
       }
     }

@@ -75,6 +75,7 @@ public class Site : IDisposable
             if (Path == "/upper.jsp")
                 page = "<HTML><BODY>hello</BODY></HTML>";
             c.Response.AppendHeader("Set-Cookie", "JSESSIONID=fromtomcat; Path=/");
+            c.Response.AppendHeader("Set-Cookie", "theme=dark; Expires=Wed, 21 Oct 2037 07:28:00 GMT; Path=/");
             byte[] bytes = Encoding.ASCII.GetBytes(page);
             c.Response.ContentLength64 = bytes.Length;
             c.Response.OutputStream.Write(bytes, 0, bytes.Length);
@@ -153,6 +154,7 @@ public class HandlerTests : IClassFixture<Site>
         Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
         Assert.Equal("JSESSIONID=frombrowser", site.Headers["Cookie"]);
         Assert.Contains("JSESSIONID=fromtomcat; Path=/", answer.Headers.GetValues("Set-Cookie"));
+        Assert.Contains("theme=dark; Expires=Wed, 21 Oct 2037 07:28:00 GMT; Path=/", answer.Headers.GetValues("Set-Cookie"));
     }
 
     [Fact]
