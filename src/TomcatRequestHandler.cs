@@ -302,7 +302,7 @@ namespace JspISAPI.Net
 
       if ((value2 = inRequest.Headers["Transfer-Encoding"]) != null)
       {
-          outRequest.TransferEncoding = value2;
+          outRequest.SendChunked = true;
       }
 
       if (inRequest.UrlReferrer != null)

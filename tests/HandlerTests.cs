@@ -129,6 +129,11 @@ public class HandlerTests : IClassFixture<Site>
 
         Assert.Equal("name=a+b&x=%26", site.Body);
         Assert.StartsWith("application/x-www-form-urlencoded", site.Headers["Content-Type"]);
+
+        var chunked = new HttpRequestMessage(HttpMethod.Post, "form.jsp") { Content = new StringContent("name=chunked") };
+        chunked.Headers.TransferEncodingChunked = true;
+        (await site.Browser.SendAsync(chunked)).EnsureSuccessStatusCode();
+        Assert.Equal("name=chunked", site.Body);
     }
 
     [Fact]
