@@ -185,13 +185,13 @@ namespace JspISAPI.Net
 
     private void WriteRequestData(System.Net.HttpWebRequest outRequest, System.Web.HttpRequest inRequest)
     {
-        System.IO.Stream rostream = inRequest.InputStream;
+        System.IO.Stream istream = inRequest.InputStream;
 
-        System.IO.Stream rostrea = outRequest.GetRequestStream();
+        System.IO.Stream ostream = outRequest.GetRequestStream();
 
-        TransferBuffer(rostream, rostrea);
+        TransferBuffer(istream, ostream);
 
-        rostrea.Close();
+        ostream.Close();
     }
 
     static void TransferBuffer(System.IO.Stream sin, System.IO.Stream sout)
