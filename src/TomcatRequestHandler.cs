@@ -96,12 +96,12 @@ namespace JspISAPI.Net
           Uri redirectUri = null;
           try
           {
-      string qs = context.Request.RawUrl;
+      string rawUrl = context.Request.RawUrl;
 
       string host = RedirectHost ?? context.Request.Url.Host;
 
 		  host = string.Format("{0}:{1}", host,RedirectPort);
-          redirectUri = new Uri(string.Format("http://{0}{1}", host, qs));
+          redirectUri = new Uri(string.Format("http://{0}{1}", host, rawUrl));
           System.Net.HttpWebRequest redirectRequest = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.CreateDefault(redirectUri);
           redirectRequest.AllowAutoRedirect = false;
 
