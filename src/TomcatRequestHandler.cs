@@ -284,23 +284,23 @@ namespace JspISAPI.Net
       outRequest.ContentLength = inRequest.ContentLength;
       outRequest.ContentType = inRequest.ContentType;
 
-      string value2 = null;
+      string headerValue = null;
 
-      if ((value2 = inRequest.Headers["Expect"]) != null)
+      if ((headerValue = inRequest.Headers["Expect"]) != null)
       {
-        if (!value2.ToLower().Contains("100-continue"))
-          outRequest.Expect = value2;
+        if (!headerValue.ToLower().Contains("100-continue"))
+          outRequest.Expect = headerValue;
       }
 
-      if ((value2 = inRequest.Headers["If-Modified-Since"]) != null)
+      if ((headerValue = inRequest.Headers["If-Modified-Since"]) != null)
       {
         DateTime ifmod = DateTime.MinValue;
-        DateTime.TryParse(value2, out ifmod);
+        DateTime.TryParse(headerValue, out ifmod);
         if (ifmod != DateTime.MinValue)
           outRequest.IfModifiedSince = ifmod;
       }
 
-      if ((value2 = inRequest.Headers["Transfer-Encoding"]) != null)
+      if ((headerValue = inRequest.Headers["Transfer-Encoding"]) != null)
       {
           outRequest.SendChunked = true;
       }
