@@ -210,24 +210,24 @@ namespace JspISAPI.Net
         {
             bool promoAdded = false;
             byte[] buffer = new byte[10240];
-            byte[] bf = System.Text.Encoding.Default.GetBytes("<body>");
-            byte[] bf2 = System.Text.Encoding.Default.GetBytes("<BODY>");
+            byte[] bodyTag = System.Text.Encoding.Default.GetBytes("<body>");
+            byte[] upperBodyTag = System.Text.Encoding.Default.GetBytes("<BODY>");
 
             int count = sin.Read(buffer, 0, buffer.Length);
             while (count > 0)
             {
                 if (!promoAdded)
                 {
-                    int bindex = FindBuffer(buffer, count, bf);
+                    int bindex = FindBuffer(buffer, count, bodyTag);
                     if (bindex == -1)
-                        bindex = FindBuffer(buffer, count, bf2);
+                        bindex = FindBuffer(buffer, count, upperBodyTag);
                     if (bindex != -1)
                     {
                         promoAdded = true;
-                        sout.Write(buffer, 0, bindex + 6);
+                        sout.Write(buffer, 0, bindex + bodyTag.Length);
                         byte[] promobuffer = System.Text.Encoding.Default.GetBytes(PromoString);
                         sout.Write(promobuffer, 0, promobuffer.Length);
-                        sout.Write(buffer, bindex + 6, count - bindex - 6);
+                        sout.Write(buffer, bindex + bodyTag.Length, count - bindex - bodyTag.Length);
                         count = sin.Read(buffer, 0, buffer.Length);
                         continue;
                     }
