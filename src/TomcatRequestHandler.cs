@@ -337,7 +337,7 @@ namespace JspISAPI.Net
     private string GetCryptKey(string hostAddress, string userName)
     {
         string s = hostAddress.Trim() + CryptKey + userName.Trim();
-        System.Security.Cryptography.MD5 md5 = MD5.Create();
+        MD5 md5 = MD5.Create();
 
         return Convert.ToBase64String( md5.ComputeHash(System.Text.Encoding.Default.GetBytes(s)));
     }
