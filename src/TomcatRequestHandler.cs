@@ -300,7 +300,7 @@ namespace JspISAPI.Net
           outRequest.IfModifiedSince = ifmod;
       }
 
-      if ((headerValue = inRequest.Headers["Transfer-Encoding"]) != null)
+      if (inRequest.Headers["Transfer-Encoding"] != null)
       {
           outRequest.SendChunked = true;
       }
